@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+
+namespace quadeZa.classes
+{
+    class ApiRequest
+    {
+     
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public HttpStatusCode StatusCode { get; set; }
+
+        public string Request(string url, string json, string method, bool keyValied, bool tokenValid, bool addIfModifiedSince)
+        {
+            string Text;
+            var objRequest = (HttpWebRequest)WebRequest.Create(url);
+            objRequest.Proxy = null;
+            objRequest.Timeout = 10000;
+            if (!String.IsNullOrEmpty(Properties.Settings.Default.proxyUrl) && !String.IsNullOrEmpty(Properties.Settings.Default.proxyPort))
+            {
+                try
+                {
+                    objRequest.Proxy = new WebProxy(Properties.Settings.Default.proxyUrl + ":" + Properties.Settings.Default.proxyPort, true);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            objRequest.ContentType = "application/json";
+            objRequest.Method = method;
+            if (keyValied)
+            {
+                var encoded = Username + ":" + Password;
+                encoded = Convert.ToBase64String(Encoding.Default.GetBytes(encoded));
+                objRequest.Headers["Authorization"] = "Basic " + encoded;
+            }
+
+            if (tokenValid)
+            {
+                objRequest.Headers.Add("Authorization: Token token=" + Properties.Settings.Default.key);
+            }
+
+            switch (objRequest.Method)
+            {
+                case "POST":
+                case "PUT":
+                case "DELETE":
+                    using (var sw = new StreamWriter(objRequest.GetRequestStream()))
+                    {
+                        sw.Write(json);
+                        sw.Flush();
+                        sw.Close();
+
+                        try
+                        {
+                            using (var r = (HttpWebResponse) objRequest.GetResponse())
+                            using (var sr = new StreamReader(r.GetResponseStream()))
+                            {
+                                Text = sr.ReadToEnd();
+                                StatusCode = r.StatusCode;
+                                return Text;
+                            }
+                        }
+                            
+
+                        catch (WebException httpWebException)
+                        {
+                            var httpWebResponse = (HttpWebResponse) httpWebException.Response;
+                            if (httpWebResponse != null)
+                                httpWebResponse.StatusCode.ToString();
+                        }
+
+                    }
+                    break;
+                case "GET":
+                    try
+                    {
+                        using (var response = (HttpWebResponse)objRequest.GetResponse())
+                        using (var sr = new StreamReader(response.GetResponseStream()))
+                        {
+                            Text = sr.ReadToEnd();
+                            StatusCode = response.StatusCode;
+                        }
+                        return Text;
+                    }
+                    catch (WebException ex)
+                    {
+                        var AResponse = ex.Response;
+                        if (AResponse != null)
+                            using (var responseStream = AResponse.GetResponseStream())
+                            {
+                                var reader = new StreamReader(responseStream);
+                                reader.ReadToEnd();
+                            }
+                        else
+                        {
+                            if (!String.IsNullOrEmpty(Properties.Settings.Default.proxyPort) || !String.IsNullOrEmpty(Properties.Settings.Default.proxyUrl))
+                            {
+                                Properties.Settings.Default.proxyUrl = null;
+                                Properties.Settings.Default.proxyPort = null;
+                                Properties.Settings.Default.Save();
+                            }
+                        }
+                    }
+                    break;
+            }
+            return null;
+        }
+    }
+}
