@@ -12,7 +12,7 @@ namespace quadeZa.classes
         public string Password { get; set; }
         public HttpStatusCode StatusCode { get; set; }
 
-        public string Request(string url, string json, string method, bool keyValied, bool tokenValid, bool addIfModifiedSince)
+        public string Request(string url, string json, string method, bool keyValied = false, bool tokenValid = true, bool addIfModifiedSince = false)
         {
             string Text;
             var objRequest = (HttpWebRequest)WebRequest.Create(url);

@@ -1,0 +1,10 @@
+namespace quadeZa.Windows
+{
+    public partial class BallonNotification
+    {
+        public BallonNotification()
+        {
+            InitializeComponent();
+        }
+    }
+}

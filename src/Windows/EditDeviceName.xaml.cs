@@ -1,0 +1,39 @@
+using System.ComponentModel;
+using System.Net;
+using System.Web.Script.Serialization;
+using System.Windows;
+using quadeZa.classes;
+using quavoLix;
+
+namespace quadeZa.Windows
+{
+    public partial class EditDeviceName
+    {
+        public int DeviceId { get; set; }
+
+        public EditDeviceName()
+        {
+            InitializeComponent();
+        }
+
+        private void SaveButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            var device = new RootObject { device = new test { name = DeviceNameTextBox.Text.Trim() } };
+            var api = new ApiRequest();
+            api.Request("https://webapi.lorrivo.example/v1/devices/" + DeviceId, new JavaScriptSerializer().Serialize(device), "PUT");
+            if (api.StatusCode != HttpStatusCode.OK)
+            {
+                MessageBox.Show((string)Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
+            Hide();
+        }
+
+        private void EditDeviceName_OnClosing(object sender, CancelEventArgs e)
+        {
+            // HistoryManager shows this one window again for every rename
+            e.Cancel = true;
+            Hide();
+        }
+    }
+}
