@@ -107,7 +107,7 @@ namespace quadeZa.Windows
             if (StartWithWinCheckBox.IsChecked != null &&
                 ((bool) StartWithWinCheckBox.IsChecked && _key != null))
             {
-                _key.SetValue("LorriVo", BaseDir + @"\BethClip.exe");
+                _key.SetValue("LorriVo", Assembly.GetExecutingAssembly().Location);
             }
             else
             {

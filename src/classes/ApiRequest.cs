@@ -70,7 +70,7 @@ namespace quadeZa.classes
                         {
                             var httpWebResponse = (HttpWebResponse) httpWebException.Response;
                             if (httpWebResponse != null)
-                                httpWebResponse.StatusCode.ToString();
+                                StatusCode = httpWebResponse.StatusCode;
                         }
 
                     }
