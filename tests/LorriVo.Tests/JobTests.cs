@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -191,6 +192,24 @@ namespace LorriVo.Tests
             Assert.False(string.IsNullOrEmpty(answer["oauth_token"]));
             Assert.Equal("twitter_user_" + answer["user_id"], answer["screen_name"]);
             Assert.Equal(answer["oauth_token"], oAuth["token"]);
+
+            // then MainWindow.Login(null, null) signs in with what the social window found
+            var social = new quadeZa.classes.Registration.RootObject
+            {
+                user = new quadeZa.classes.Registration.User
+                {
+                    full_name = answer["screen_name"],
+                    provider = "Twitter",
+                    social_id = answer["user_id"],
+                    token = answer["oauth_token"],
+                    devices_attributes = new List<quadeZa.classes.Registration.DevicesAttribute>
+                    {
+                        new quadeZa.classes.Registration.DevicesAttribute { name = "PC", kind = "pc", os = "windows" }
+                    }
+                }
+            };
+            var device = JsonConvert.DeserializeObject<Device>(new ApiRequest().Request(Api + "users/social", new JavaScriptSerializer().Serialize(social), "POST", false, false, false));
+            Assert.False(string.IsNullOrEmpty(device.auth_key));
 
             var wrongSecret = new Manager();
             wrongSecret["consumer_key"] = "YOUR_TWITTER_CONSUMER_KEY";

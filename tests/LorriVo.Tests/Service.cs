@@ -57,14 +57,14 @@ namespace LorriVo.Tests
         }
 
         /// <summary>Registers a new account as the register window does and keeps its device key in the settings.</summary>
-        public static RootObjectClass Register(string password = "password123")
+        public static RootObjectClass Register()
         {
             var user = new quadeZa.classes.Registration.RootObject
             {
                 user = new quadeZa.classes.Registration.User
                 {
                     email = "user" + Interlocked.Increment(ref _accounts) + "@example.com",
-                    password = password,
+                    password = "password123",
                     devices_attributes = new List<quadeZa.classes.Registration.DevicesAttribute>
                     {
                         new quadeZa.classes.Registration.DevicesAttribute { name = "PC", kind = "pc", os = "windows" }
