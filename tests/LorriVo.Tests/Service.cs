@@ -34,9 +34,11 @@ namespace LorriVo.Tests
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            var arguments = new[] { "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/", TwitterConsumerSecret };
             probe.Stop();
-            new Thread(() => LorriVoApi.Program.Main(new[] { BaseUrl, TwitterConsumerSecret })) { IsBackground = true }.Start();
+            BaseUrl = arguments[0];
+            // the server thread gets its arguments as locals: a read of this class's fields would wait for this constructor
+            new Thread(() => LorriVoApi.Program.Main(arguments)) { IsBackground = true }.Start();
             foreach (var host in new[] { "https://webapi.lorrivo.example/", "https://webapi.clipsync.example/", "https://webapi.cloudclip.example/",
                 "https://webapi.syncboard.example/", "https://api.twitter.com/" })
             {
