@@ -24,8 +24,6 @@ namespace quadeZa.Windows
     {
         private const string UserDetail = @"https://webapi.clipsync.example/v1/users/";
 
-        private static readonly string BaseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-
         private readonly RegistryKey _key =
             Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
 
