@@ -31,6 +31,7 @@ namespace quadeZa
             Instance = this;
 
             Directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            SetLanguageResourceDictionary(GetLocXAMLFilePath("en-US"));
             SetLanguageResourceDictionary(GetLocXAMLFilePath(CultureInfo.CurrentCulture.Name));
         }
 

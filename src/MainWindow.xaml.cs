@@ -323,6 +323,11 @@ namespace quadeZa
                     Startdisp();
                     Hide(); //Close login windows
                 }
+                else
+                {
+                    TaskbarIcon.ShowBalloonTip("LorriVo", (string)System.Windows.Application.Current.FindResource("usernamePasswordError"), BalloonIcon.Error);
+                    _dispatcherTimer.Stop();
+                }
             }
             catch (WebException ex)
             {
