@@ -1,4 +1,7 @@
+using System;
 using System.Configuration;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace quadeZa.Properties
 {
@@ -63,8 +66,13 @@ namespace quadeZa.Properties
         [DefaultSettingValue("")]
         public string password
         {
-            get { return (string)this["password"]; }
-            set { this["password"] = value; }
+            // kept encrypted for the Windows user (DPAPI), as the password is needed to sign in again
+            get
+            {
+                var stored = (string)this["password"];
+                return string.IsNullOrEmpty(stored) ? stored : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser));
+            }
+            set { this["password"] = string.IsNullOrEmpty(value) ? value : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser)); }
         }
 
         [UserScopedSetting]

@@ -20,7 +20,14 @@ namespace quadeZa.Windows
         {
             var device = new RootObject { device = new test { name = DeviceNameTextBox.Text.Trim() } };
             var api = new ApiRequest();
-            api.Request("https://webapi.lorrivo.example/v1/devices/" + DeviceId, new JavaScriptSerializer().Serialize(device), "PUT");
+            try
+            {
+                api.Request("https://webapi.lorrivo.example/v1/devices/" + DeviceId, new JavaScriptSerializer().Serialize(device), "PUT");
+            }
+            catch (WebException)
+            {
+                // not sent: the status code stays unset and the error below is shown
+            }
             if (api.StatusCode != HttpStatusCode.OK)
             {
                 MessageBox.Show((string)Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Hand);

@@ -27,7 +27,6 @@ namespace quadeZa.Windows
         private const string PathPlay = "F1 M 23,37L 33.5,47.5L 23,58L 23,37 Z M 49.0833,28.5C 53.4555,28.5 57,32.0445 57,36.4167C 57,40.7889 53.4045,43.9999 49,44L 32.5,44L 22.7419,34.5753C 23.3431,32.2729 24.992,30.1997 27.4553,30.0889C 28.7579,26.3962 32.2783,23.7499 36.4167,23.7499C 40.3459,23.7499 43.7179,26.1353 45.1637,29.5369C 46.3193,28.877 47.6573,28.5 49.0833,28.5 Z M 19,40.375C 19,38.4599 20.1932,36.8667 22,36.5L 22,44C 20.1932,43.6332 19,42.29 19,40.375 Z ";
         private readonly ApiRequest _httpwebrequest = new ApiRequest();
         private HistoryManagerCollection _historyManagerCollection;
-        private static System.Drawing.Image _returnedImage;
 
         public HistoryManager()
         {
@@ -45,8 +44,17 @@ namespace quadeZa.Windows
         private void _worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (_imageUrl == null) return;
-            var path = TempImagePath(_imageUrl, _returnedImage);
-            _returnedImage.Save(path);
+            if (e.Error != null)
+            {
+                MessageBox.Show((string)Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
+            string path;
+            using (var image = (System.Drawing.Image)e.Result)
+            {
+                path = TempImagePath(_imageUrl, image);
+                image.Save(path);
+            }
             var fileToCopy = new StringCollection { path };
             byte[] memo = { 0x02, 0x00, 0x00, 0x00 };
             var stream = new MemoryStream();
@@ -60,7 +68,7 @@ namespace quadeZa.Windows
         private static void _worker_DoWork(object sender, DoWorkEventArgs e)
         {
             var url = (string)e.Argument;
-            _returnedImage = HttpUploadHelper.GetImageFromUrl(url);
+            e.Result = HttpUploadHelper.GetImageFromUrl(url);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -123,6 +131,7 @@ namespace quadeZa.Windows
                 }
                 catch (WebException)
                 {
+                    MessageBox.Show((string)Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
             }
         }
@@ -159,11 +168,17 @@ namespace quadeZa.Windows
         {
             routedEventArgs.Handled = true;
             if (MessageBox.Show((string)Application.Current.FindResource("deleteAllHistoryQuestion"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-            _httpwebrequest.Request("https://webapi.cloudclip.example/v1/clipboards/clear", null, "DELETE", false, true, false);
-            if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
+            try
             {
-                _history.Clear();
-                return;
+                _httpwebrequest.Request("https://webapi.cloudclip.example/v1/clipboards/clear", null, "DELETE", false, true, false);
+                if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
+                {
+                    _history.Clear();
+                    return;
+                }
+            }
+            catch (WebException)
+            {
             }
             MessageBox.Show((string)Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Hand);
         }
@@ -184,8 +199,8 @@ namespace quadeZa.Windows
                 {
                     try
                     {
+                        _worker.RunWorkerAsync(item.FileUrl);
                         _imageUrl = item.FileUrl;
-                        _worker.RunWorkerAsync(_imageUrl);
                     }
                     catch (Exception)
                     {
@@ -267,10 +282,19 @@ namespace quadeZa.Windows
         private static void Go(string fileUrl)
         {
             if (fileUrl == null) return;
-            _returnedImage = HttpUploadHelper.GetImageFromUrl(fileUrl);
-            var path = TempImagePath(fileUrl, _returnedImage);
-            _returnedImage.Save(path);
-            Process.Start(path);
+            try
+            {
+                using (var image = HttpUploadHelper.GetImageFromUrl(fileUrl))
+                {
+                    var path = TempImagePath(fileUrl, image);
+                    image.Save(path);
+                    Process.Start(path);
+                }
+            }
+            catch (Exception)
+            {
+                MessageBox.Show((string)Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
         }
 
         private static string TempImagePath(string fileUrl, System.Drawing.Image image)

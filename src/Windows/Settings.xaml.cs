@@ -175,7 +175,16 @@ namespace quadeZa.Windows
                 return;
             }
 
-            _httpwebrequest.Request(UserDetail + Properties.Settings.Default.user_id, null, "DELETE");
+            try
+            {
+                _httpwebrequest.Request(UserDetail + Properties.Settings.Default.user_id, null, "DELETE");
+            }
+            catch (WebException)
+            {
+                MessageBox.Show((string)Application.Current.FindResource("generalError"),
+                            @"LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
             {

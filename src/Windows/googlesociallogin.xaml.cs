@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Windows;
 using System.Windows.Navigation;
 using quadeZa.classes;
@@ -37,6 +38,7 @@ namespace quadeZa.Windows
                 "code=" + code +
                 "&client_id=YOUR_GOOGLE_CLIENT_ID&client_secret=YOUR_GOOGLE_CLIENT_SECRET&redirect_uri=urn%3Aietf%3Awg%3Aoauth%3A2.0%3Aoob%3Aauto&grant_type=authorization_code", ParameterType.RequestBody);
             IRestResponse response = postclient.Execute(secondrequest);
+            if (response.StatusCode != HttpStatusCode.OK) return;
             var data = JsonConvert.DeserializeObject<SocialNetwork.GooglePlus>(response.Content);
             SocialLogin.AccessToken = data.access_token;
             SocialLogin.SocialNetworkType = "GooglePlus";
@@ -45,8 +47,9 @@ namespace quadeZa.Windows
                 new RestClient("https://www.googleapis.com/oauth2/v1/tokeninfo?access_token=" +
                                SocialLogin.AccessToken);
             var getrequest = new RestRequest(Method.GET);
-            secondrequest.AddHeader("cache-control", "no-cache");
+            getrequest.AddHeader("cache-control", "no-cache");
             IRestResponse googlepluRrestResponse = getclient.Execute(getrequest);
+            if (googlepluRrestResponse.StatusCode != HttpStatusCode.OK) return;
             var jsonData = JsonConvert.DeserializeObject<googleplusUserDetail>(googlepluRrestResponse.Content);
             SocialNetwork._id = jsonData.user_id;
 

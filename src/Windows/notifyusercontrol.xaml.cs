@@ -16,7 +16,6 @@ namespace quadeZa.Windows
         private readonly System.ComponentModel.BackgroundWorker _worker = new System.ComponentModel.BackgroundWorker();
         private NotifyManagerCollection _history;
         private string imageUrl;
-        private static Image returnedImage;
 
         public NotifyUserControl()
         {
@@ -133,8 +132,8 @@ namespace quadeZa.Windows
                 {
                     try
                     {
+                        _worker.RunWorkerAsync(item.FileUrl);
                         imageUrl = item.FileUrl;
-                        _worker.RunWorkerAsync(imageUrl);
                     }
                     catch (Exception)
                     {
@@ -193,18 +192,37 @@ namespace quadeZa.Windows
 
         private static void Go(string fileUrl)
         {
-            returnedImage = HttpUploadHelper.GetImageFromUrl(fileUrl);
-            var tempfilepath = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileUrl));
-            returnedImage.Save(tempfilepath);
-            System.Diagnostics.Process.Start(tempfilepath);
+            try
+            {
+                using (var image = HttpUploadHelper.GetImageFromUrl(fileUrl))
+                {
+                    var tempfilepath = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileUrl));
+                    image.Save(tempfilepath);
+                    System.Diagnostics.Process.Start(tempfilepath);
+                }
+            }
+            catch (Exception)
+            {
+                MessageBox.Show((string)System.Windows.Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK,
+                   MessageBoxImage.Error);
+            }
         }
 
         private void _worker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             if (imageUrl != null)
             {
+                if (e.Error != null)
+                {
+                    MessageBox.Show((string)System.Windows.Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK,
+                       MessageBoxImage.Error);
+                    return;
+                }
                 var tempfilepath = Path.Combine(Path.GetTempPath(), Path.GetFileName(imageUrl));
-                returnedImage.Save(tempfilepath);
+                using (var image = (Image)e.Result)
+                {
+                    image.Save(tempfilepath);
+                }
                 var mFileList = new StringCollection {tempfilepath};
                 var effect = new byte[4] {2,0,0,0};
                 var effectStream = new MemoryStream();
@@ -220,7 +238,7 @@ namespace quadeZa.Windows
         private void _worker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             string url = (string) e.Argument;
-            returnedImage = HttpUploadHelper.GetImageFromUrl(url);
+            e.Result = HttpUploadHelper.GetImageFromUrl(url);
         }
     }
 }

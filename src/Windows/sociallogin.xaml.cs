@@ -31,6 +31,7 @@ namespace quadeZa.Windows
                 }
                 var apiRequest = new ApiRequest();
                 var jsonTest = apiRequest.Request("https://graph.facebook.com/me?access_token=" + AccessToken, null, "GET",false, false, false);
+                if (jsonTest == null) return;
                  JsonConvert.DeserializeObject<SocialNetwork.Facebook>(jsonTest);
                 SocialNetworkType = "facebook";
 

@@ -35,6 +35,12 @@ namespace LorriVo.Tests
             Assert.False(string.IsNullOrEmpty(device.auth_key));
             Assert.NotEqual(account.devices[0].auth_key, device.auth_key);
 
+            // Login keeps the password to sign in again when the key is refused, but not as plain text
+            var settings = quadeZa.Properties.Settings.Default;
+            settings.password = "password123";
+            Assert.NotEqual("password123", (string)settings["password"]);
+            Assert.Equal("password123", settings.password);
+
             var wrong = new ApiRequest { Username = account.email, Password = "wrong-password" };
             Assert.Null(wrong.Request(Api + "devices", DeviceBody(), "POST", true, false, false));
         }
