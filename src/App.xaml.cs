@@ -92,6 +92,7 @@ namespace quadeZa
             var app = new App();
             var mainWindow = new MainWindow();
             app.Run(mainWindow);
+            Mutex.ReleaseMutex();
 
 
 

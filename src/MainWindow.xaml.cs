@@ -331,14 +331,17 @@ namespace quadeZa
             }
             catch (WebException ex)
             {
-                string resMessage;
-                using (var stream = new StreamReader(ex.Response.GetResponseStream()))
+                if (ex.Response != null)
                 {
-                    resMessage = stream.ReadToEnd();
+                    string resMessage;
+                    using (var stream = new StreamReader(ex.Response.GetResponseStream()))
+                    {
+                        resMessage = stream.ReadToEnd();
+                    }
+
+
+                    JsonConvert.DeserializeObject<classes.Registration.RootObjectResponse>(resMessage);
                 }
-
-
-                JsonConvert.DeserializeObject<classes.Registration.RootObjectResponse>(resMessage);
                 TaskbarIcon.ShowBalloonTip("LorriVo", (string)System.Windows.Application.Current.FindResource("usernamePasswordError"), BalloonIcon.Error);
                 _dispatcherTimer.Stop();
             }
@@ -358,6 +361,7 @@ namespace quadeZa
 
                     if (response == null) return;
                     var clipboardMsgObj = JsonConvert.DeserializeObject<List<Message>>(response).FirstOrDefault();
+                    if (clipboardMsgObj == null) return;
 
                     switch (clipboardMsgObj.type)
                     {
@@ -472,6 +476,7 @@ namespace quadeZa
 
                 if (response == null) return;
                 var clipboardMsgObj = JsonConvert.DeserializeObject<List<Message>>(response).FirstOrDefault();
+                if (clipboardMsgObj == null) return;
 
                 switch (clipboardMsgObj.type)
                 {
@@ -611,9 +616,11 @@ namespace quadeZa
                 t.SetApartmentState(ApartmentState.STA);
 
                 t.Start();
+                t.Join();
 
                 try
                 {
+                    Properties.Settings.Default.latestClipboard = _imgCliClass.id.ToString();
                     if (Properties.Settings.Default.NotificationStatus)
                     {
                         var aNotify = new BallonNotification
@@ -624,7 +631,6 @@ namespace quadeZa
                         TaskbarIcon.ShowCustomBalloon(aNotify, PopupAnimation.Slide, 2000);
                     }
                    
-                    Properties.Settings.Default.latestClipboard = _imgCliClass.id.ToString();
                     Properties.Settings.Default.Save();
                     _contentCopied = false;
 
@@ -769,6 +775,11 @@ namespace quadeZa
             }
             catch (WebException ex)
             {
+                if (ex.Response == null)
+                {
+                    MessageBox.Show((string)System.Windows.Application.Current.FindResource("generalError"));
+                    return;
+                }
                 string resMessage;
                 using (var stream = new StreamReader(ex.Response.GetResponseStream()))
                 {
