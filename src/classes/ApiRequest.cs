@@ -15,6 +15,7 @@ namespace quadeZa.classes
         public string Request(string url, string json, string method, bool keyValied = false, bool tokenValid = true, bool addIfModifiedSince = false)
         {
             string Text;
+            StatusCode = 0; // a request that gets no answer leaves no earlier status behind
             var objRequest = (HttpWebRequest)WebRequest.Create(url);
             objRequest.Proxy = null;
             objRequest.Timeout = 10000;
@@ -68,9 +69,9 @@ namespace quadeZa.classes
 
                         catch (WebException httpWebException)
                         {
-                            var httpWebResponse = (HttpWebResponse) httpWebException.Response;
-                            if (httpWebResponse != null)
-                                StatusCode = httpWebResponse.StatusCode;
+                            using (var httpWebResponse = (HttpWebResponse) httpWebException.Response)
+                                if (httpWebResponse != null)
+                                    StatusCode = httpWebResponse.StatusCode;
                         }
 
                     }
@@ -92,6 +93,7 @@ namespace quadeZa.classes
                         if (AResponse != null)
                             using (var responseStream = AResponse.GetResponseStream())
                             {
+                                StatusCode = ((HttpWebResponse) AResponse).StatusCode;
                                 var reader = new StreamReader(responseStream);
                                 reader.ReadToEnd();
                             }

@@ -9,7 +9,7 @@ namespace quadeZa.classes
     {
         public static bool IsValidEmail(string email)
         {
-            var regex = new Regex(@"(\w+@[a-zA-Z_]+?\.[a-zA-Z]{2,6})");
+            var regex = new Regex(@"(\w+@[a-zA-Z0-9_-]+?\.[a-zA-Z]{2,6})");
             return regex.IsMatch(email);
         }
         public event PropertyChangedEventHandler PropertyChanged;
@@ -22,7 +22,7 @@ namespace quadeZa.classes
             set
             {
                 id = value;
-                NotifyPropertyChanged("id");
+                NotifyPropertyChanged("Id");
             }
         }
 
@@ -33,7 +33,7 @@ namespace quadeZa.classes
             set
             {
                 file_url = value;
-                NotifyPropertyChanged("File_url");
+                NotifyPropertyChanged("FileUrl");
             } 
         }
 
@@ -46,16 +46,15 @@ namespace quadeZa.classes
             set
             {
                 text = value;
-                NotifyPropertyChanged("Text");
                 try
                 {
                     if (text.StartsWith("www.") | text.StartsWith("http://") | text.StartsWith("https://"))
                     {
-                        dataTypeIcon = @"\images\globe.ico";
+                        DataTypeIcon = @"\images\globe.ico";
                     }
                     else if (IsValidEmail(text))
                     {
-                        dataTypeIcon = @"\images\mail.png";
+                        DataTypeIcon = @"\images\mail.png";
                         
                     }
                     else if (string.IsNullOrEmpty(text))
@@ -67,6 +66,7 @@ namespace quadeZa.classes
                 {
                     text = Path.GetFileName(file_url);
                 }
+                NotifyPropertyChanged("Text");
             }
         }
 
@@ -80,10 +80,10 @@ namespace quadeZa.classes
                 switch (type)
                 {
                     case "TextClipboard":
-                        dataTypeIcon = @"\images\TextGreen.png";
+                        DataTypeIcon = @"\images\TextGreen.png";
                         break;
                     case "ImageClipboard":
-                        dataTypeIcon = @"\images\image.png";
+                        DataTypeIcon = @"\images\image.png";
                         break;
                 }
             }
