@@ -171,14 +171,15 @@ namespace quadeZa.Windows
             try
             {
                 _httpwebrequest.Request("https://webapi.cloudclip.example/v1/clipboards/clear", null, "DELETE", false, true, false);
-                if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
-                {
-                    _history.Clear();
-                    return;
-                }
             }
             catch (WebException)
             {
+                // not sent: the status code stays unset and the error below is shown
+            }
+            if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
+            {
+                _history.Clear();
+                return;
             }
             MessageBox.Show((string)Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Hand);
         }

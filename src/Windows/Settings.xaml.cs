@@ -181,9 +181,7 @@ namespace quadeZa.Windows
             }
             catch (WebException)
             {
-                MessageBox.Show((string)Application.Current.FindResource("generalError"),
-                            @"LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
+                // not sent: the status code stays unset and the error below is shown
             }
 
             if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
