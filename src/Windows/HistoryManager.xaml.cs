@@ -219,7 +219,7 @@ namespace quadeZa.Windows
             {
                 if (item.Type == "TextClipboard")
                 {
-                    var btn = new ApiRequestTest
+                    var request = new BackgroundApiRequest
                     {
                         url = "https://webapi.cloudclip.example/v1/text_clipboards/" + item.Id,
                         json = null,
@@ -228,11 +228,11 @@ namespace quadeZa.Windows
                         tokenValid = true,
                         addIfModifiedSince = false
                     };
-                    ApiRequestTest.btnrunBackgroundWorker_Click(btn);
+                    BackgroundApiRequest.Run(request);
                 }
                 else
                 {
-                    var btn = new ApiRequestTest
+                    var request = new BackgroundApiRequest
                     {
                         url = "https://webapi.cloudclip.example/v1/image_clipboards/" + item.Id,
                         json = null,
@@ -241,7 +241,7 @@ namespace quadeZa.Windows
                         tokenValid = true,
                         addIfModifiedSince = false
                     };
-                    ApiRequestTest.btnrunBackgroundWorker_Click(btn);
+                    BackgroundApiRequest.Run(request);
                 }
                 _history.Remove(item);
             }

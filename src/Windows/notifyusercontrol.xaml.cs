@@ -39,7 +39,7 @@ namespace quadeZa.Windows
             {
                 if (item.Type == "TextClipboard")
                 {
-                    var req = new ApiRequestTest
+                    var req = new BackgroundApiRequest
                     {
                         url = "https://webapi.syncboard.example/v1/text_clipboards/" + item.Id + "",
                         json = null,
@@ -48,12 +48,12 @@ namespace quadeZa.Windows
                         tokenValid = true,
                         addIfModifiedSince = false
                     };
-                    ApiRequestTest.btnrunBackgroundWorker_Click(req);
+                    BackgroundApiRequest.Run(req);
                 }
 
                 else
                 {
-                    var req = new ApiRequestTest
+                    var req = new BackgroundApiRequest
                     {
                         url = "https://webapi.syncboard.example/v1/image_clipboards/" + item.Id + "",
                         json = null,
@@ -62,7 +62,7 @@ namespace quadeZa.Windows
                         tokenValid = true,
                         addIfModifiedSince = false
                     };
-                    ApiRequestTest.btnrunBackgroundWorker_Click(req);
+                    BackgroundApiRequest.Run(req);
                 }
                 _history.Remove(item);
             }

@@ -145,7 +145,7 @@ namespace LorriVo.Tests
             var text = Service.SendText("to be deleted");
             Service.SendText("to be kept");
 
-            ApiRequestTest.btnrunBackgroundWorker_Click(new ApiRequestTest
+            BackgroundApiRequest.Run(new BackgroundApiRequest
             {
                 url = "https://webapi.cloudclip.example/v1/text_clipboards/" + text.id,
                 method = "DELETE",

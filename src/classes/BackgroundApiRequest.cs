@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace quadeZa.classes
 {
-    class ApiRequestTest
+    class BackgroundApiRequest
     {
         public string url;
         public string json;
@@ -11,7 +11,7 @@ namespace quadeZa.classes
         public bool tokenValid;
         public bool addIfModifiedSince;
 
-        public static void btnrunBackgroundWorker_Click(ApiRequestTest request)
+        public static void Run(BackgroundApiRequest request)
         {
             var worker = new BackgroundWorker();
             worker.DoWork += delegate
