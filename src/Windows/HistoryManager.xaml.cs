@@ -25,7 +25,7 @@ namespace quadeZa.Windows
         private readonly BackgroundWorker _worker = new BackgroundWorker();
         private const string PathPause = "F1 M 22,38L 27,38L 27,57L 22,57L 22,38 Z M 31,38L 36,38L 36,57L 31,57L 31,38 Z M 49.0833,28.5C 53.4555,28.5 57,32.0445 57,36.4167C 57,40.7889 53.9046,43.9999 49.5,44L 37,44L 37,37L 30,37L 30,44L 28,44L 28,37L 22.25,37L 22.1667,35.6249C 22.1667,32.6493 24.5123,30.2213 27.4553,30.0889C 28.7579,26.3962 32.2783,23.7499 36.4167,23.7499C 40.3459,23.7499 43.7179,26.1353 45.1637,29.5369C 46.3193,28.877 47.6573,28.5 49.0833,28.5 Z M 19,40.375C 19,39.08 20.0386,37.7221 21,37L 21,44C 20.0386,43.2778 19,41.67 19,40.375 Z ";
         private const string PathPlay = "F1 M 23,37L 33.5,47.5L 23,58L 23,37 Z M 49.0833,28.5C 53.4555,28.5 57,32.0445 57,36.4167C 57,40.7889 53.4045,43.9999 49,44L 32.5,44L 22.7419,34.5753C 23.3431,32.2729 24.992,30.1997 27.4553,30.0889C 28.7579,26.3962 32.2783,23.7499 36.4167,23.7499C 40.3459,23.7499 43.7179,26.1353 45.1637,29.5369C 46.3193,28.877 47.6573,28.5 49.0833,28.5 Z M 19,40.375C 19,38.4599 20.1932,36.8667 22,36.5L 22,44C 20.1932,43.6332 19,42.29 19,40.375 Z ";
-        private readonly ApiRequest _httpwebrequest = new ApiRequest();
+        private readonly ApiRequest _apiRequest = new ApiRequest();
         private HistoryManagerCollection _historyManagerCollection;
 
         public HistoryManager()
@@ -119,8 +119,8 @@ namespace quadeZa.Windows
                 if (MessageBox.Show((string)Application.Current.FindResource("deleteDeviceQuestion") + item.Name + "?", "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
                 try
                 {
-                    _httpwebrequest.Request("https://webapi.cloudclip.example/v1/devices/" + item.Id, null, "DELETE", false, true, false);
-                    if (_httpwebrequest.StatusCode != HttpStatusCode.OK)
+                    _apiRequest.Request("https://webapi.cloudclip.example/v1/devices/" + item.Id, null, "DELETE", false, true, false);
+                    if (_apiRequest.StatusCode != HttpStatusCode.OK)
                     {
                         MessageBox.Show((string)Application.Current.FindResource("generalError"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Hand);
                     }
@@ -170,13 +170,13 @@ namespace quadeZa.Windows
             if (MessageBox.Show((string)Application.Current.FindResource("deleteAllHistoryQuestion"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             try
             {
-                _httpwebrequest.Request("https://webapi.cloudclip.example/v1/clipboards/clear", null, "DELETE", false, true, false);
+                _apiRequest.Request("https://webapi.cloudclip.example/v1/clipboards/clear", null, "DELETE", false, true, false);
             }
             catch (WebException)
             {
                 // not sent: the status code stays unset and the error below is shown
             }
-            if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
+            if (_apiRequest.StatusCode == HttpStatusCode.OK)
             {
                 _history.Clear();
                 return;

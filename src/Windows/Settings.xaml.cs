@@ -27,13 +27,13 @@ namespace quadeZa.Windows
         private readonly RegistryKey _key =
             Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
 
-        private readonly ApiRequest _httpwebrequest;
+        private readonly ApiRequest _apiRequest;
 
 
         public Settings()
         {
             InitializeComponent();
-            _httpwebrequest = new ApiRequest();
+            _apiRequest = new ApiRequest();
             // ReSharper disable once LoopCanBeConvertedToQuery
             foreach (
                 var item in
@@ -71,13 +71,13 @@ namespace quadeZa.Windows
      
                 try
                 {
-                    var result = _httpwebrequest.Request(UserDetail + Properties.Settings.Default.user_id, null, "GET");
+                    var result = _apiRequest.Request(UserDetail + Properties.Settings.Default.user_id, null, "GET");
                     var resultDes = JsonConvert.DeserializeObject<RootObjectClass>(result);
 
                     EmailTextBox.Text = resultDes.email;
                     FullNameTextBox.Text = resultDes.full_name;
 
-                    if (_httpwebrequest.StatusCode != HttpStatusCode.OK)
+                    if (_apiRequest.StatusCode != HttpStatusCode.OK)
                     {
                         MessageBox.Show((string)Application.Current.FindResource("generalError"),
                                 @"LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -140,9 +140,9 @@ namespace quadeZa.Windows
                 var json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(userRootObject);
 
 
-                _httpwebrequest.Request(UserDetail + Properties.Settings.Default.user_id, json,"PUT");
+                _apiRequest.Request(UserDetail + Properties.Settings.Default.user_id, json,"PUT");
 
-                if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
+                if (_apiRequest.StatusCode == HttpStatusCode.OK)
                 {
                     MessageBox.Show((string)Application.Current.FindResource("accountInfoChanged"),
                                 @"LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Information);
@@ -177,14 +177,14 @@ namespace quadeZa.Windows
 
             try
             {
-                _httpwebrequest.Request(UserDetail + Properties.Settings.Default.user_id, null, "DELETE");
+                _apiRequest.Request(UserDetail + Properties.Settings.Default.user_id, null, "DELETE");
             }
             catch (WebException)
             {
                 // not sent: the status code stays unset and the error below is shown
             }
 
-            if (_httpwebrequest.StatusCode == HttpStatusCode.OK)
+            if (_apiRequest.StatusCode == HttpStatusCode.OK)
             {
                 MessageBox.Show((string)Application.Current.FindResource("accountDeleted"),
                                     @"LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Error);

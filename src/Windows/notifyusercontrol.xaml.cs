@@ -12,7 +12,7 @@ namespace quadeZa.Windows
 {
     public partial class NotifyUserControl
     {
-        private readonly ApiRequest _httpwebrequest = new ApiRequest();
+        private readonly ApiRequest _apiRequest = new ApiRequest();
         private readonly System.ComponentModel.BackgroundWorker _worker = new System.ComponentModel.BackgroundWorker();
         private NotifyManagerCollection _history;
         private string imageUrl;

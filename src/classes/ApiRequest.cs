@@ -12,9 +12,9 @@ namespace quadeZa.classes
         public string Password { get; set; }
         public HttpStatusCode StatusCode { get; set; }
 
-        public string Request(string url, string json, string method, bool keyValied = false, bool tokenValid = true, bool addIfModifiedSince = false)
+        public string Request(string url, string json, string method, bool keyValid = false, bool tokenValid = true, bool addIfModifiedSince = false)
         {
-            string Text;
+            string text;
             StatusCode = 0; // a request that gets no answer leaves no earlier status behind
             var objRequest = (HttpWebRequest)WebRequest.Create(url);
             objRequest.Proxy = null;
@@ -32,7 +32,7 @@ namespace quadeZa.classes
             }
             objRequest.ContentType = "application/json";
             objRequest.Method = method;
-            if (keyValied)
+            if (keyValid)
             {
                 var encoded = Username + ":" + Password;
                 encoded = Convert.ToBase64String(Encoding.Default.GetBytes(encoded));
@@ -60,9 +60,9 @@ namespace quadeZa.classes
                             using (var r = (HttpWebResponse) objRequest.GetResponse())
                             using (var sr = new StreamReader(r.GetResponseStream()))
                             {
-                                Text = sr.ReadToEnd();
+                                text = sr.ReadToEnd();
                                 StatusCode = r.StatusCode;
-                                return Text;
+                                return text;
                             }
                         }
                             
@@ -82,18 +82,18 @@ namespace quadeZa.classes
                         using (var response = (HttpWebResponse)objRequest.GetResponse())
                         using (var sr = new StreamReader(response.GetResponseStream()))
                         {
-                            Text = sr.ReadToEnd();
+                            text = sr.ReadToEnd();
                             StatusCode = response.StatusCode;
                         }
-                        return Text;
+                        return text;
                     }
                     catch (WebException ex)
                     {
-                        var AResponse = ex.Response;
-                        if (AResponse != null)
-                            using (var responseStream = AResponse.GetResponseStream())
+                        var errorResponse = ex.Response;
+                        if (errorResponse != null)
+                            using (var responseStream = errorResponse.GetResponseStream())
                             {
-                                StatusCode = ((HttpWebResponse) AResponse).StatusCode;
+                                StatusCode = ((HttpWebResponse) errorResponse).StatusCode;
                                 var reader = new StreamReader(responseStream);
                                 reader.ReadToEnd();
                             }
