@@ -84,7 +84,7 @@ namespace quadeZa
         {
 
             if (args.Count() > 0)
-                SentToLorriVo(args[0]);
+                SendToLorriVo(args[0]);
 
             if (!Mutex.WaitOne(TimeSpan.FromSeconds(3), false))
                 return;
@@ -99,7 +99,7 @@ namespace quadeZa
 
         }
 
-        private static void SentToLorriVo(string filePath)
+        private static void SendToLorriVo(string filePath)
         {
             try
             {

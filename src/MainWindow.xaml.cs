@@ -41,12 +41,12 @@ namespace quadeZa
     {
         private readonly BackgroundWorker bw = new BackgroundWorker();
         private const string PostUrl = "https://webapi.lorrivo.example/v1/text_clipboards";
-        private const string Aurl = "https://webapi.lorrivo.example/v1/devices";
+        private const string DevicesUrl = "https://webapi.lorrivo.example/v1/devices";
         private const string GetLatestClipboardsUrl = "https://webapi.lorrivo.example/v1/clipboards/latest?latest_id=";
         private IntPtr _hWndNextViewer;
         private readonly DispatcherTimer _dispatcherTimer = new DispatcherTimer();
         private HwndSource _hWndSource;
-        private static Message _imgCliClass = new Message();
+        private static Message _uploadedImage = new Message();
         private readonly quavoLix.Auth _authC = new quavoLix.Auth();
         private string _clipb, _oldLocalContent, _oldWebWithOut;
         private String _oldLocalImg, _oldWebWithOutImg;
@@ -79,9 +79,9 @@ namespace quadeZa
         #region check server
         private static void IsServerOffline()
         {
-            var reg = new classes.ApiRequest();
-            var regResponse = reg.Request("http://status.lorrivo.example/", null, "GET", false,false,false);
-            if (regResponse != "2") return;
+            var request = new classes.ApiRequest();
+            var status = request.Request("http://status.lorrivo.example/", null, "GET", false,false,false);
+            if (status != "2") return;
 
             if (MessageBox.Show((string)System.Windows.Application.Current.FindResource("isOffline"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Asterisk) !=
                 MessageBoxResult.OK) return;                           
@@ -159,13 +159,13 @@ namespace quadeZa
                     bitmapFilePath = (string[])iData.GetData(DataFormats.FileDrop);
             }
             if (bitmapFilePath == null) return;
-            _imgCliClass = HttpUploadHelper.HttpUploadFile("https://webapi.lorrivo.example/v1/image_clipboards/upload", bitmapFilePath[0], true);
+            _uploadedImage = HttpUploadHelper.HttpUploadFile("https://webapi.lorrivo.example/v1/image_clipboards/upload", bitmapFilePath[0], true);
         }
 
         #endregion
 
         #region Start disp and tick 
-        private void Startdisp()
+        private void StartDispatcherTimer()
         {
             _dispatcherTimer.Tick -= dispatcherTimer_Tick;
             _dispatcherTimer.Tick += dispatcherTimer_Tick;
@@ -275,8 +275,8 @@ namespace quadeZa
                     var serializer = new JavaScriptSerializer();
                     var deviceSerializedstr = serializer.Serialize(root);
 
-                    classes.ApiRequest reg = new classes.ApiRequest() { Username = username, Password = password };
-                    apiResponse = reg.Request(Aurl, deviceSerializedstr, "POST", true, false, false);
+                    classes.ApiRequest request = new classes.ApiRequest() { Username = username, Password = password };
+                    apiResponse = request.Request(DevicesUrl, deviceSerializedstr, "POST", true, false, false);
                 }
                 else
                 {
@@ -305,22 +305,22 @@ namespace quadeZa
                     var serializer = new JavaScriptSerializer();
                     var deviceSerializedstr = serializer.Serialize(userDevice);
 
-                    classes.ApiRequest reg = new classes.ApiRequest();
-                    apiResponse = reg.Request("https://webapi.lorrivo.example/v1/users/social", deviceSerializedstr, "POST", false, false, false);
+                    classes.ApiRequest request = new classes.ApiRequest();
+                    apiResponse = request.Request("https://webapi.lorrivo.example/v1/users/social", deviceSerializedstr, "POST", false, false, false);
                 }
                 if (apiResponse != null)
                 {
-                    var devStr = JsonConvert.DeserializeObject<quavoLix.Device>(apiResponse);
+                    var device = JsonConvert.DeserializeObject<quavoLix.Device>(apiResponse);
                    
-                    Properties.Settings.Default.user_id = devStr.user_id; // store  response's user_id attribute to .settings file
-                    Properties.Settings.Default.key = devStr.auth_key; // store response's auth_key attribute to .settings file
-                    Properties.Settings.Default.id = devStr.id; // store response's id attribute to .settings file  
+                    Properties.Settings.Default.user_id = device.user_id; // store  response's user_id attribute to .settings file
+                    Properties.Settings.Default.key = device.auth_key; // store response's auth_key attribute to .settings file
+                    Properties.Settings.Default.id = device.id; // store response's id attribute to .settings file  
                     Properties.Settings.Default.password = password;
                     Properties.Settings.Default.username = username;
                     Properties.Settings.Default.Save(); //save settings   
 
                     CheckWebServer(); //Check webserver by sending get request
-                    Startdisp();
+                    StartDispatcherTimer();
                     Hide(); //Close login windows
                 }
                 else
@@ -620,7 +620,7 @@ namespace quadeZa
 
                 try
                 {
-                    Properties.Settings.Default.latestClipboard = _imgCliClass.id.ToString();
+                    Properties.Settings.Default.latestClipboard = _uploadedImage.id.ToString();
                     if (Properties.Settings.Default.NotificationStatus)
                     {
                         var aNotify = new BallonNotification
@@ -702,7 +702,7 @@ namespace quadeZa
             Hide();
 
             CheckWebServer();
-            Startdisp();
+            StartDispatcherTimer();
             #endregion
             
         }
@@ -753,24 +753,24 @@ namespace quadeZa
                 var api = new classes.ApiRequest();
                 var response = api.Request("https://webapi.lorrivo.example/v1/users", serializedContent, "POST", false, false, false);
 
-                var serializeUserDevice = JsonConvert.DeserializeObject<RootObjectClass>(response); //api response string to serialized object
+                var registeredUser = JsonConvert.DeserializeObject<RootObjectClass>(response); //api response string to serialized object
 
 
-                foreach (var item in serializeUserDevice.devices) //get device info (auth_key, id) from response
+                foreach (var item in registeredUser.devices) //get device info (auth_key, id) from response
                 {
                     Properties.Settings.Default.key = item.auth_key;
                     Properties.Settings.Default.id = item.id;
                 }
 
                 Properties.Settings.Default.password = TbPassword.Password;
-                Properties.Settings.Default.user_id = serializeUserDevice.id;
+                Properties.Settings.Default.user_id = registeredUser.id;
                 Properties.Settings.Default.Save(); //settings save                                  
 
 
                 MessageBox.Show((string)System.Windows.Application.Current.FindResource("confirmEmail"), "LorriVo " + CurrentVersion.GetCurrentVersion, MessageBoxButton.OK, MessageBoxImage.Information);
 
                 CheckWebServer();
-                Startdisp();
+                StartDispatcherTimer();
                 Hide();
             }
             catch (WebException ex)
@@ -845,9 +845,9 @@ namespace quadeZa
                 wind.Activate();
                 return;
             }
-            var setpg = new HistoryManager();
+            var historyManager = new HistoryManager();
 
-            setpg.ShowDialog();
+            historyManager.ShowDialog();
         }
 
         private void ChShareClipMenuItm_OnChecked(object sender, RoutedEventArgs e)
