@@ -56,13 +56,13 @@ namespace quadeZa.Windows
                 image.Save(path);
             }
             var fileToCopy = new StringCollection { path };
-            byte[] memo = { 0x02, 0x00, 0x00, 0x00 };
+            byte[] dropEffect = { 0x02, 0x00, 0x00, 0x00 };
             var stream = new MemoryStream();
-            stream.Write(memo, 0, memo.Length);
-            var d = new DataObject();
-            d.SetFileDropList(fileToCopy);
+            stream.Write(dropEffect, 0, dropEffect.Length);
+            var dataObject = new DataObject();
+            dataObject.SetFileDropList(fileToCopy);
             Clipboard.Clear();
-            Clipboard.SetDataObject(d, true);
+            Clipboard.SetDataObject(dataObject, true);
         }
 
         private static void _worker_DoWork(object sender, DoWorkEventArgs e)
@@ -273,14 +273,14 @@ namespace quadeZa.Windows
                 }
                 else
                 {
-                    ThreadStart myThreadStarter = () => Go(item.FileUrl);
+                    ThreadStart myThreadStarter = () => OpenImage(item.FileUrl);
                     var myThread = new Thread(myThreadStarter);
                     myThread.Start();
                 }
             }
         }
 
-        private static void Go(string fileUrl)
+        private static void OpenImage(string fileUrl)
         {
             if (fileUrl == null) return;
             try
@@ -317,10 +317,10 @@ namespace quadeZa.Windows
         {
             e.Handled = true;
             if (IsPageOpeningClass.IsSettingsPageOpen) return;
-            var settingsWindow = IsPageOpeningClass.IsPageOpening((string)Application.Current.FindResource("AboutBehtclipTitle"));
-            if (settingsWindow != null)
+            var aboutWindow = IsPageOpeningClass.IsPageOpening((string)Application.Current.FindResource("AboutBehtclipTitle"));
+            if (aboutWindow != null)
             {
-                settingsWindow.Activate();
+                aboutWindow.Activate();
             }
             else
             {

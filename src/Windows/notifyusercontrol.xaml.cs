@@ -20,12 +20,12 @@ namespace quadeZa.Windows
         public NotifyUserControl()
         {
             InitializeComponent();
-            Loaded += TestUserControl_Loaded;
+            Loaded += NotifyUserControl_Loaded;
             _worker.DoWork += _worker_DoWork;
             _worker.RunWorkerCompleted += _worker_RunWorkerCompleted;
         }
 
-        private void TestUserControl_Loaded(object sender, RoutedEventArgs e)
+        private void NotifyUserControl_Loaded(object sender, RoutedEventArgs e)
         {
             _history = new NotifyManagerCollection(Properties.Settings.Default.id);
             ListViewMain.ItemsSource = _history;
@@ -72,29 +72,29 @@ namespace quadeZa.Windows
         {
             if (IsPageOpeningClass.IsSettingsPageOpen) return;
             if (String.IsNullOrWhiteSpace(Properties.Settings.Default.key)) return;
-            var windowc =
+            var openWindow =
                 IsPageOpeningClass.IsPageOpening(
                     (string)System.Windows.Application.Current.FindResource("HistoryManagerTitle"));
-            if (windowc != null)
+            if (openWindow != null)
             {
                 // if the window is already open
-                windowc.Activate();
+                openWindow.Activate();
                 return;
             }
 
 
-            var wnd2 =  new HistoryManager();
-            wnd2.ShowDialog();
+            var historyManager =  new HistoryManager();
+            historyManager.ShowDialog();
         }
 
         private void SettingsButton_OnClick(object sender, MouseButtonEventArgs e)
         {
-            var windowc =
+            var openWindow =
                 IsPageOpeningClass.IsPageOpening((string) System.Windows.Application.Current.FindResource("SettingsTitle"));
-            if (windowc != null)
+            if (openWindow != null)
             {
                 // if the window is already open
-                windowc.Activate();
+                openWindow.Activate();
                 return;
             }
             var wnd =  new Settings();
@@ -104,13 +104,13 @@ namespace quadeZa.Windows
         private void UIElement_OnMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (IsPageOpeningClass.IsSettingsPageOpen) return;
-            var windowc =
+            var openWindow =
                 IsPageOpeningClass.IsPageOpening(
                     (string)System.Windows.Application.Current.FindResource("AboutBehtclipTitle"));
-            if (windowc != null)
+            if (openWindow != null)
             {
                 // if the window is already open
-                windowc.Activate();
+                openWindow.Activate();
                 return;
             }
 
@@ -174,7 +174,7 @@ namespace quadeZa.Windows
                 }
                 else
                 {
-                    var oThread = new System.Threading.Thread(delegate() { Go(item.FileUrl); });
+                    var oThread = new System.Threading.Thread(delegate() { OpenImage(item.FileUrl); });
 
                     oThread.Start();
 
@@ -190,7 +190,7 @@ namespace quadeZa.Windows
                    (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
         }
 
-        private static void Go(string fileUrl)
+        private static void OpenImage(string fileUrl)
         {
             try
             {
