@@ -36,19 +36,19 @@ namespace quadeZa.Windows
             
             if (doc != null)
             {
-                string textall = doc.documentElement.InnerHtml;
+                string html = doc.documentElement.InnerHtml;
 
                 // When the marker is absent, LastIndexOf returns -1, so pinStart is just the
                 // marker length minus one. That is far below the threshold, so such pages are
                 // ignored.
-                int pinStart = textall.LastIndexOf("<div id=\"oauth_pin\">") + "<div id=\"oauth_pin\">".Length;
+                int pinStart = html.LastIndexOf("<div id=\"oauth_pin\">") + "<div id=\"oauth_pin\">".Length;
 
                 if (pinStart > 1000)
                 {
-                    string strText = textall.Substring(pinStart);
+                    string afterMarker = html.Substring(pinStart);
                     // This keeps the first run of digits after the marker and drops everything
                     // around it.
-                    pin = Regex.Replace(strText, @"(?s)[^0-9]*([0-9]+).*", "$1").Trim();
+                    pin = Regex.Replace(afterMarker, @"(?s)[^0-9]*([0-9]+).*", "$1").Trim();
 
                     OAuthResponse oauthResponse = oAuth.AcquireAccessToken("https://api.twitter.com/oauth/access_token", "POST", pin);
 

@@ -30,28 +30,28 @@ namespace quadeZa.Windows
             var code = returnTitle.Split('=')[1];
             if (String.IsNullOrWhiteSpace(code)) return;
 
-            var postclient = new RestClient("https://www.googleapis.com/oauth2/v4/token");
-            var secondrequest = new RestRequest(Method.POST);
-            secondrequest.AddHeader("content-type", "application/x-www-form-urlencoded");
-            secondrequest.AddHeader("cache-control", "no-cache");
-            secondrequest.AddParameter("application/x-www-form-urlencoded",
+            var tokenClient = new RestClient("https://www.googleapis.com/oauth2/v4/token");
+            var tokenRequest = new RestRequest(Method.POST);
+            tokenRequest.AddHeader("content-type", "application/x-www-form-urlencoded");
+            tokenRequest.AddHeader("cache-control", "no-cache");
+            tokenRequest.AddParameter("application/x-www-form-urlencoded",
                 "code=" + code +
                 "&client_id=YOUR_GOOGLE_CLIENT_ID&client_secret=YOUR_GOOGLE_CLIENT_SECRET&redirect_uri=urn%3Aietf%3Awg%3Aoauth%3A2.0%3Aoob%3Aauto&grant_type=authorization_code", ParameterType.RequestBody);
-            IRestResponse response = postclient.Execute(secondrequest);
+            IRestResponse response = tokenClient.Execute(tokenRequest);
             if (response.StatusCode != HttpStatusCode.OK) return;
             var data = JsonConvert.DeserializeObject<SocialNetwork.GooglePlus>(response.Content);
             SocialLogin.AccessToken = data.access_token;
             SocialLogin.SocialNetworkType = "GooglePlus";
 
-            var getclient =
+            var tokenInfoClient =
                 new RestClient("https://www.googleapis.com/oauth2/v1/tokeninfo?access_token=" +
                                SocialLogin.AccessToken);
-            var getrequest = new RestRequest(Method.GET);
-            getrequest.AddHeader("cache-control", "no-cache");
-            IRestResponse googlepluRrestResponse = getclient.Execute(getrequest);
-            if (googlepluRrestResponse.StatusCode != HttpStatusCode.OK) return;
-            var jsonData = JsonConvert.DeserializeObject<googleplusUserDetail>(googlepluRrestResponse.Content);
-            SocialNetwork._id = jsonData.user_id;
+            var tokenInfoRequest = new RestRequest(Method.GET);
+            tokenInfoRequest.AddHeader("cache-control", "no-cache");
+            IRestResponse tokenInfoResponse = tokenInfoClient.Execute(tokenInfoRequest);
+            if (tokenInfoResponse.StatusCode != HttpStatusCode.OK) return;
+            var tokenInfo = JsonConvert.DeserializeObject<googleplusUserDetail>(tokenInfoResponse.Content);
+            SocialNetwork._id = tokenInfo.user_id;
 
             var window =
                 System.Windows.Application.Current.Windows.OfType<MainWindow>().LastOrDefault();

@@ -30,9 +30,9 @@ namespace quadeZa.Windows
                     return;
                 }
                 var apiRequest = new ApiRequest();
-                var jsonTest = apiRequest.Request("https://graph.facebook.com/me?access_token=" + AccessToken, null, "GET",false, false, false);
-                if (jsonTest == null) return;
-                 JsonConvert.DeserializeObject<SocialNetwork.Facebook>(jsonTest);
+                var profile = apiRequest.Request("https://graph.facebook.com/me?access_token=" + AccessToken, null, "GET",false, false, false);
+                if (profile == null) return;
+                 JsonConvert.DeserializeObject<SocialNetwork.Facebook>(profile);
                 SocialNetworkType = "facebook";
 
                 var window =
