@@ -18,7 +18,7 @@ namespace quadeZa.Windows
 
         private void SaveButton_OnClick(object sender, RoutedEventArgs e)
         {
-            var device = new RootObject { device = new test { name = DeviceNameTextBox.Text.Trim() } };
+            var device = new RootObject { device = new DeviceName { name = DeviceNameTextBox.Text.Trim() } };
             var api = new ApiRequest();
             try
             {

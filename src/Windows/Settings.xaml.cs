@@ -22,7 +22,7 @@ namespace quadeZa.Windows
     /// </summary>
     public partial class Settings
     {
-        private const string UserDetail = @"https://webapi.clipsync.example/v1/users/";
+        private const string UserDetailUrl = @"https://webapi.clipsync.example/v1/users/";
 
         private readonly RegistryKey _key =
             Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
@@ -71,11 +71,11 @@ namespace quadeZa.Windows
      
                 try
                 {
-                    var result = _apiRequest.Request(UserDetail + Properties.Settings.Default.user_id, null, "GET");
-                    var resultDes = JsonConvert.DeserializeObject<RootObjectClass>(result);
+                    var result = _apiRequest.Request(UserDetailUrl + Properties.Settings.Default.user_id, null, "GET");
+                    var user = JsonConvert.DeserializeObject<RootObjectClass>(result);
 
-                    EmailTextBox.Text = resultDes.email;
-                    FullNameTextBox.Text = resultDes.full_name;
+                    EmailTextBox.Text = user.email;
+                    FullNameTextBox.Text = user.full_name;
 
                     if (_apiRequest.StatusCode != HttpStatusCode.OK)
                     {
@@ -140,7 +140,7 @@ namespace quadeZa.Windows
                 var json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(userRootObject);
 
 
-                _apiRequest.Request(UserDetail + Properties.Settings.Default.user_id, json,"PUT");
+                _apiRequest.Request(UserDetailUrl + Properties.Settings.Default.user_id, json,"PUT");
 
                 if (_apiRequest.StatusCode == HttpStatusCode.OK)
                 {
@@ -177,7 +177,7 @@ namespace quadeZa.Windows
 
             try
             {
-                _apiRequest.Request(UserDetail + Properties.Settings.Default.user_id, null, "DELETE");
+                _apiRequest.Request(UserDetailUrl + Properties.Settings.Default.user_id, null, "DELETE");
             }
             catch (WebException)
             {

@@ -11,8 +11,7 @@ namespace quadeZa.classes
             {
                 var assembly = Assembly.GetExecutingAssembly();
                 var fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
-                var version =fileVersionInfo.FileVersion;
-                return version;
+                return fileVersionInfo.FileVersion;
             }
         }
     }

@@ -16,7 +16,7 @@ namespace quavoLix
         public string text { get; set; }
     }
 
-    public class test
+    public class DeviceName
     {
         public string name { get; set; }
     }
@@ -24,7 +24,7 @@ namespace quavoLix
     public class RootObject
     {
 
-        public test device { get; set; }
+        public DeviceName device { get; set; }
     }
 
     public class RootObjectPost
